@@ -4,11 +4,8 @@ using BepInEx.Configuration;
 using BepInEx.Logging;
 using EntityStates;
 using EntityStates.Acolyte;
-using HG;
 using RoR2;
-using RoR2.Navigation;
 using RoR2.Networking;
-using RoR2.Projectile;
 using RoR2.Skills;
 using System.Linq;
 using UnityEngine;
@@ -154,9 +151,9 @@ namespace AnimaEffigy
         {
             base.OnEnter(); BeginTransformation();
             var controller = Plugin.Ensure(characterBody);
-            // Only the server toggles the companion; it dismisses when already manifested,
-            // otherwise manifests.
-            if (NetworkServer.active && controller) controller.InvokeServer(controller.Manifested ? Invocation.Dismiss : Invocation.Manifest);
+            // Only the server acts: it imbues the spirit when already manifested, otherwise summons
+            // it.
+            if (NetworkServer.active && controller) controller.InvokeServer(controller.Manifested ? Invocation.Infuse : Invocation.Summon);
         }
         public override void FixedUpdate()
         {
@@ -164,5 +161,58 @@ namespace AnimaEffigy
             base.FixedUpdate(); if (TickTransformation() && isAuthority) outer.SetNextStateToMain();
         }
         public override InterruptPriority GetMinimumInterruptPriority() => (InterruptPriority)8;
+    }
+    public sealed class PeakEffigy : VanillaEffigyTransformation
+    {
+        EffigyController controller; readonly PeakBudget budget = new PeakBudget(); HurtBox target;
+        readonly System.Collections.Generic.HashSet<HealthComponent> visited = new System.Collections.Generic.HashSet<HealthComponent>();
+        System.Collections.Generic.List<DebuffCarry> carried = new System.Collections.Generic.List<DebuffCarry>();
+        public override void OnEnter()
+        {
+            base.OnEnter(); controller = Plugin.Ensure(characterBody);
+            // The server spends the Conviction; where it refuses, the state goes back to main at once.
+            if (!controller || (NetworkServer.active && !controller.InvokeServer(Invocation.Peak))) { controller = null; outer.SetNextStateToMain(); return; }
+            controller.BeginPeak(); BeginTransformation();
+        }
+        public override void FixedUpdate()
+        {
+            base.FixedUpdate();
+            // The native transformation plays through the windup before the flight starts.
+            if (!controller || !TickTransformation() || fixedAge < Rules.PeakWindup || !NetworkServer.active) return;
+            // A target is kept while it lives and is not yet struck; the first is sought within the
+            // search range, each later one within the ricochet range.
+            if (!target || !target.healthComponent || !target.healthComponent.alive || visited.Contains(target.healthComponent))
+                target = controller.FindTarget(characterBody.corePosition, visited.Count == 0 ? Plugin.Options.SearchRange.Value : Plugin.Options.RicochetRange.Value, visited);
+            if (budget.Finished || !target) { controller.EndPeak(); outer.SetNextState(new ReformEffigy()); return; }
+            var offset = target.transform.position - characterBody.corePosition;
+            // The step never carries the body past its target.
+            var step = Mathf.Min(budget.LimitStep(Plugin.Options.PeakSpeed.Value * GetDeltaTime()), offset.magnitude);
+            var position = transform.position + offset.normalized * step;
+            if (characterMotor) characterMotor.Motor.SetPosition(position); else transform.position = position;
+            budget.RecordTravel(step);
+            Wire.Send(controller, VisualEvent.PeakPosition, offset.normalized, transform.position, 0f, controller.Stage);
+            if (Vector3.Distance(characterBody.corePosition, target.transform.position) > characterBody.radius + target.healthComponent.body.radius) return;
+            carried = controller.Strike(target, controller.Stage, true, carried, out bool successful);
+            visited.Add(target.healthComponent);
+            if (successful) budget.RecordStrike();
+        }
+        // Leaving the state any other way also ends the peak, so none stays active.
+        public override void OnExit() { if (controller) controller.EndPeak(); base.OnExit(); }
+        public override InterruptPriority GetMinimumInterruptPriority() => (InterruptPriority)8;
+    }
+    public sealed class ReformEffigy : VanillaEffigyTransformation
+    {
+        public override void OnEnter()
+        {
+            // The spirit re-forms out of the Acolyte while the native transformation plays again.
+            base.OnEnter(); var controller = Plugin.Ensure(characterBody);
+            if (controller) controller.HoldPresentation(Rules.PeakReform);
+            BeginTransformation();
+        }
+        public override void FixedUpdate()
+        {
+            base.FixedUpdate(); TickTransformation();
+            if (fixedAge >= Rules.PeakReform && isAuthority) outer.SetNextStateToMain();
+        }
     }
 }

@@ -282,7 +282,7 @@ public sealed class Plugin : BaseUnityPlugin, IContentPackProvider
         RoR2Application.onLoad -= AdvertiseNetworkVersion;
         NetworkManagerSystem.onStopClientGlobal -= Wire.OnStopClient;
         Wire.OnStopClient();
-        harmony?.UnpatchSelf();
+        harmony?.UnpatchAll(Id);
         // Destroying the parent also removes every cloned template, and the loaded handles are
         // released afterwards.
         if (templates) Destroy(templates);

@@ -8,6 +8,8 @@ using UnityEngine.Networking;
 
 namespace AnimaEffigy;
 
+public enum Invocation { None, Summon, Infuse, Peak }
+
 public static class Rules
 {
     public const int MaxInfusions = 3;
