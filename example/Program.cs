@@ -61,10 +61,10 @@ void PressLitany(string move)
 Report("Spawned with Anima Effigy in the Litany slot");
 PressLitany("Litany: summon");
 for (var i = 1; i <= 3; i++) PressLitany($"Litany: imbue {i}");
+acolyte.healthComponent.TakeDamage(new DamageInfo { damage = 60f, position = acolyte.transform.position });
 acolyte.GetComponents<EntityStateMachine>().First(m => m.customName == "Weapon").SetNextState(new Sacrifice());
 Game.Step(150);
-Report("Sacrifice: the spirit's attack chain");
-acolyte.healthComponent.TakeDamage(new DamageInfo { damage = 40f, position = acolyte.transform.position });
+Report("Hit for 60, then Sacrifice: the spirit's attack chain");
 PressLitany("Litany: Lash Out");
 Game.Step(50);
 Report("Reformed");

@@ -20,8 +20,7 @@ namespace UnityEngine
     public sealed class Sprite : Object
     {
         public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new() { texture = texture, rect = rect };
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new() { texture = texture };
     }
 
     public static class ImageConversion
@@ -69,7 +68,7 @@ namespace UnityEngine
         public Bounds bounds => new(transform.position, Vector3.Scale(size, transform.localScale));
     }
 
-    public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
+    public enum QueryTriggerInteraction { Ignore }
 
     public static class Physics
     {

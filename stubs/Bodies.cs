@@ -168,7 +168,6 @@ namespace RoR2
     public sealed class DamageReport
     {
         public DamageInfo damageInfo;
-        public HealthComponent victim;
         public float damageDealt;
     }
 
@@ -198,7 +197,7 @@ namespace RoR2
             var before = health;
             health -= damageInfo.damage * (damageInfo.crit ? 2f : 1f);
             if ((body.bodyFlags & CharacterBody.BodyFlags.Buddha) != 0) health = Math.Max(1f, health);
-            var report = new DamageReport { damageInfo = damageInfo, victim = this, damageDealt = before - Math.Max(0f, health) };
+            var report = new DamageReport { damageInfo = damageInfo, damageDealt = before - Math.Max(0f, health) };
             var form = damageInfo.attacker ? damageInfo.attacker.GetComponent<AcolyteFormController>() : null;
             if (form) form.OnDamageDealtServer(report);
         }

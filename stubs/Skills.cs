@@ -46,8 +46,7 @@ namespace RoR2
     {
         public sealed class Node
         {
-            public string name { get; }
-            public Node(string name, bool isFolder, Node parent = null) => this.name = name;
+            public Node(string name, bool isFolder, Node parent = null) { }
         }
     }
 
@@ -59,7 +58,6 @@ namespace RoR2
         public int stock;
         float rechargeTimer;
         public SkillDef skillDef { get; private set; }
-        public BaseSkillInstanceData skillInstanceData { get; private set; }
         public CharacterBody characterBody => GetComponent<CharacterBody>();
 
         void Awake() { if (!skillDef && skillFamily) SetBaseSkill(skillFamily.defaultSkillDef); }
@@ -68,7 +66,7 @@ namespace RoR2
         {
             if (skillDef) skillDef.OnUnassigned(this);
             skillDef = newSkillDef;
-            skillInstanceData = skillDef ? skillDef.OnAssigned(this) : null;
+            if (skillDef) skillDef.OnAssigned(this);
             if (skillDef && skillDef.fullRestockOnAssign) stock = skillDef.baseMaxStock;
         }
 
@@ -145,8 +143,7 @@ namespace RoR2.ContentManagement
 
     public class ProgressArgs
     {
-        public float progress { get; private set; }
-        public void ReportProgress(float value) => progress = value;
+        public void ReportProgress(float value) { }
     }
     public sealed class LoadStaticContentAsyncArgs : ProgressArgs { }
     public sealed class GetContentPackAsyncArgs : ProgressArgs { public ContentPack output = new(); }

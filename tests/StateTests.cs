@@ -80,6 +80,19 @@ public class StateTests
     }
 
     [Fact]
+    public void RefusedLashOutReturnsToMain()
+    {
+        Boot.Start();
+        var controller = Boot.Summoned(3);
+        var machine = controller.Body.Machine("Body");
+        machine.SetNextState(new PeakEffigy());
+        Game.Step(2);
+        Assert.IsType<Idle>(machine.state);
+        Assert.False(controller.PeakActive);
+        Assert.Equal(3, controller.Stage);
+    }
+
+    [Fact]
     public void LashOutWithNoEnemyEndsAfterTheWindup()
     {
         Boot.Start();
