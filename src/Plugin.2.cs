@@ -184,13 +184,13 @@ namespace AnimaEffigy
             if (!target || !target.healthComponent || !target.healthComponent.alive || visited.Contains(target.healthComponent))
                 target = controller.FindTarget(characterBody.corePosition, visited.Count == 0 ? Plugin.Options.SearchRange.Value : Plugin.Options.RicochetRange.Value, visited);
             if (budget.Finished || !target) { controller.EndPeak(); outer.SetNextState(new ReformEffigy()); return; }
-            var offset = target.transform.position - characterBody.corePosition;
+            var offset = target.transform.position - characterBody.corePosition; var direction = offset.normalized;
             // The step never carries the body past its target.
             var step = Mathf.Min(budget.LimitStep(Plugin.Options.PeakSpeed.Value * GetDeltaTime()), offset.magnitude);
-            var position = transform.position + offset.normalized * step;
+            var position = transform.position + direction * step;
             if (characterMotor) characterMotor.Motor.SetPosition(position); else transform.position = position;
             budget.RecordTravel(step);
-            Wire.Send(controller, VisualEvent.PeakPosition, offset.normalized, transform.position, 0f, controller.Stage);
+            Wire.Send(controller, VisualEvent.PeakPosition, direction, transform.position, 0f, controller.Stage);
             if (Vector3.Distance(characterBody.corePosition, target.transform.position) > characterBody.radius + target.healthComponent.body.radius) return;
             carried = controller.Strike(target, controller.Stage, true, carried, out bool successful);
             visited.Add(target.healthComponent);
