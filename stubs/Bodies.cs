@@ -42,7 +42,7 @@ namespace RoR2
 
     public sealed class DotController : MonoBehaviour
     {
-        public enum DotIndex { None = -1, Bleed, Burn }
+        public enum DotIndex { None = -1, Burn }
         public sealed class DotDef { public BuffDef associatedBuff, terminalTimedBuff; }
         internal static readonly List<DotDef> dotDefs = new();
 

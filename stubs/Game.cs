@@ -60,7 +60,6 @@ namespace StandIn
             Slow = Buff("bdSlow", false);
             Weak = Buff("bdWeak", true);
             OnFire = Buff("bdOnFire", true);
-            DotController.dotDefs.Add(new DotController.DotDef());
             DotController.dotDefs.Add(new DotController.DotDef { associatedBuff = OnFire });
             NativeLitany = ScriptableObject.CreateInstance<SkillDef>();
             NativeLitany.skillName = "AcolyteLitany";
