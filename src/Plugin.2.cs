@@ -177,6 +177,9 @@ namespace AnimaEffigy
         public override void FixedUpdate()
         {
             base.FixedUpdate();
+            // On a client the flight is the server's: the authority re-forms once the server's PeakEnd
+            // has ended the peak.
+            if (controller && !controller.PeakActive && !NetworkServer.active && isAuthority) { outer.SetNextState(new ReformEffigy()); return; }
             // The native transformation plays through the windup before the flight starts.
             if (!controller || !TickTransformation() || fixedAge < Rules.PeakWindup || !NetworkServer.active) return;
             // A target is kept while it lives and is not yet struck; the first is sought within the

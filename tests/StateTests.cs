@@ -3,6 +3,7 @@ using EntityStates;
 using EntityStates.Acolyte;
 using RoR2;
 using UnityEngine;
+using UnityEngine.Networking;
 using Xunit;
 using Game = StandIn.Game;
 
@@ -90,6 +91,22 @@ public class StateTests
         Assert.IsType<Idle>(machine.state);
         Assert.False(controller.PeakActive);
         Assert.Equal(3, controller.Stage);
+    }
+
+    [Fact]
+    public void RemoteOwnerReformsWhenTheServerEndsLashOut()
+    {
+        Boot.Start();
+        var controller = Boot.Summoned(3);
+        var machine = controller.Body.Machine("Body");
+        NetworkServer.active = false;
+        Assert.True(controller.Body.Press(steps: 40));
+        Assert.IsType<PeakEffigy>(machine.state);
+        NetworkServer.SendToAll(Wire.MessageType, new EffigyMessage { Owner = controller.Body.netId, Sequence = 100, Kind = VisualEvent.PeakEnd, Stage = 3 });
+        Game.Step(2);
+        Assert.IsType<ReformEffigy>(machine.state);
+        Game.Step(33);
+        Assert.IsType<Idle>(machine.state);
     }
 
     [Fact]
