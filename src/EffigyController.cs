@@ -1,6 +1,5 @@
 using System.Collections;
 using System.Collections.Generic;
-using KinematicCharacterController;
 using RoR2;
 using RoR2.Orbs;
 using UnityEngine;

@@ -1,11 +1,8 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
-using System.Reflection;
 using BepInEx;
-using BepInEx.Configuration;
 using EntityStates;
 using HarmonyLib;
 using RoR2;
@@ -16,7 +13,6 @@ using UnityEngine;
 using UnityEngine.AddressableAssets;
 using UnityEngine.Networking;
 using UnityEngine.ResourceManagement.AsyncOperations;
-using static BepInEx.BepInDependency;
 
 namespace AnimaEffigy;
 

@@ -1,10 +1,4 @@
 using System;
-using EntityStates;
-using RoR2;
-using RoR2.Skills;
-using UnityEngine;
-using UnityEngine.AddressableAssets;
-using UnityEngine.Networking;
 
 namespace AnimaEffigy;
 

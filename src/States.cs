@@ -1,15 +1,9 @@
 using System;
-using BepInEx;
 using BepInEx.Configuration;
-using BepInEx.Logging;
 using EntityStates;
 using EntityStates.Acolyte;
 using RoR2;
-using RoR2.Networking;
-using RoR2.Skills;
-using System.Linq;
 using UnityEngine;
-using UnityEngine.AddressableAssets;
 using UnityEngine.Networking;
 namespace AnimaEffigy
 {

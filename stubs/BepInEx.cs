@@ -20,9 +20,6 @@ namespace BepInEx
         public BepInPlugin(string guid, string name, string version) { GUID = guid; Name = name; Version = version; }
     }
 
-    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
-    public sealed class BepInDependency : Attribute { }
-
     public static class Paths
     {
         public static string ConfigPath { get; set; } = "config";
