@@ -15,8 +15,8 @@ namespace AnimaEffigy
 
     internal static class Debuffs
     {
-        static readonly System.Collections.Generic.Dictionary<BuffDef, bool> DotBuffs
-            = new System.Collections.Generic.Dictionary<BuffDef, bool>();
+        static readonly Dictionary<BuffDef, bool> DotBuffs
+            = new Dictionary<BuffDef, bool>();
 
         // every damage-over-time buff in the game — its Dot's own buff and any timedBuff a Dot
         // carries as its terminal — is left out of a carry; each buff def is resolved against the

@@ -10,7 +10,7 @@ namespace AnimaEffigy;
 public sealed class EffigyController : MonoBehaviour
 {
     private readonly BullseyeSearch targetSearch = new BullseyeSearch();
-    private readonly System.Collections.Generic.List<GameObject> orbitGhosts = new System.Collections.Generic.List<GameObject>();
+    private readonly List<GameObject> orbitGhosts = new List<GameObject>();
     private float displayedScale = -1f;
     private AcolyteFormController form;
     private float ritualStart;

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using BepInEx.Configuration;
 using EntityStates;
 using EntityStates.Acolyte;
@@ -159,8 +160,8 @@ namespace AnimaEffigy
     public sealed class PeakEffigy : VanillaEffigyTransformation
     {
         EffigyController controller; readonly PeakBudget budget = new PeakBudget(); HurtBox target;
-        readonly System.Collections.Generic.HashSet<HealthComponent> visited = new System.Collections.Generic.HashSet<HealthComponent>();
-        System.Collections.Generic.List<DebuffCarry> carried = new System.Collections.Generic.List<DebuffCarry>();
+        readonly HashSet<HealthComponent> visited = new HashSet<HealthComponent>();
+        List<DebuffCarry> carried = new List<DebuffCarry>();
         public override void OnEnter()
         {
             base.OnEnter(); controller = Plugin.Ensure(characterBody);
