@@ -304,13 +304,13 @@ public sealed class EffigyController : MonoBehaviour
             Time.time < ritualEnd;
         if (Time.time < ritualEnd)
         {
-            // The ritual spans 0.625 s, matching the duration sent by InvokeServer. Up to 30%
+            // The ritual spans RitualDuration, the duration sent by InvokeServer. Up to 30%
             // (about 0.19 s) the spirit rises to 8 units above the core; a summon appears there
             // already and grows from 8% to full scale. From 30% to 65% it sinks into the core,
             // shrinking to 8% of the previous stage's scale. After that it emerges to the hover
             // anchor at the new stage's scale.
             float ritualProgress = Mathf.Clamp01((Time.time - ritualStart) /
-                0.625f);
+                Rules.RitualDuration);
             float previousScale = Rules.VisualScale(
                 Plugin.Options.BaseScale.Value,
                 Plugin.Options.FullScale.Value,
@@ -481,7 +481,7 @@ public sealed class EffigyController : MonoBehaviour
             // A new summon always starts again at infusion stage 0.
             Body.SetBuffCount(Plugin.Infusion.buffIndex, 0);
             Wire.Send(this, VisualEvent.Summon, Body.corePosition,
-                IdlePosition, 0.625f, 0);
+                IdlePosition, Rules.RitualDuration, 0);
         }
         else if (requested == Invocation.Infuse)
         {
@@ -493,7 +493,7 @@ public sealed class EffigyController : MonoBehaviour
                 : IdlePosition;
             Body.SetBuffCount(Plugin.Infusion.buffIndex, nextStage);
             Wire.Send(this, VisualEvent.Infuse, previousCenter,
-                Body.corePosition, 0.625f,
+                Body.corePosition, Rules.RitualDuration,
                 nextStage);
         }
 
@@ -558,8 +558,8 @@ public sealed class EffigyController : MonoBehaviour
         // positions are dropped before any state changes. The sequence is recorded only for
         // messages that pass.
         if (!Rules.NewerSequence(message.Sequence, receivedSequence) ||
-            message.Stage > 3 ||
-            (byte)message.Kind > 5 ||
+            message.Stage > Rules.MaxInfusions ||
+            message.Kind > VisualEvent.PeakEnd ||
             float.IsNaN(message.Duration) ||
             float.IsInfinity(message.Duration) || message.Duration < 0f ||
             !Finite(message.From) || !Finite(message.To))

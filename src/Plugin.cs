@@ -302,7 +302,7 @@ public sealed class EffigySkillDef : SkillDef
         var controller = Plugin.Ensure(slot.characterBody);
         // Once the spirit is out and fully infused, activation enters PeakEffigy instead of
         // ActivateEffigy.
-        if (controller && controller.Manifested && controller.Stage >= 3) return ref peakState;
+        if (controller && controller.Manifested && controller.Stage >= Rules.MaxInfusions) return ref peakState;
         return ref activationState;
     }
 

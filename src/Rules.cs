@@ -33,7 +33,7 @@ public static class Rules
     public static int OrbitGhostCount(int infusion)
     {
         // Infusion 0 or 1 gives no ghosts, 2 gives one, and 3 or more gives two.
-        return infusion >= 3 ? 2 : infusion >= 2 ? 1 : 0;
+        return infusion >= MaxInfusions ? 2 : infusion >= 2 ? 1 : 0;
     }
     public static float HopHeight(float distance)
     {
@@ -49,10 +49,10 @@ public static class Rules
     public static float VisualScale(float baseScale, float fullScale, int infusion)
     {
         var target = Math.Max(baseScale, fullScale);
-        var clampedInfusion = Math.Max(0, Math.Min(3, infusion));
+        var clampedInfusion = Math.Max(0, Math.Min(MaxInfusions, infusion));
         // Scale is linear in the clamped infusion: base 1, full 2 and infusion 2 give about 1.67.
         // A full scale below the base stays at the base.
-        var increase = (target - baseScale) * clampedInfusion / 3f;
+        var increase = (target - baseScale) * clampedInfusion / MaxInfusions;
         return baseScale + increase;
     }
     public static float RecoveryAmount(float maximumHealth, float fraction)
@@ -65,7 +65,7 @@ public static class Rules
         // The amount is capped by the pool: damage 200 at 0.1 gives 20, but a pool of 12 gives 12.
         return Math.Min(damage * fraction, recoverableHealth);
     }
-    public static int PassiveStrikes(int infusion) => 1 + Math.Max(0, Math.Min(3, infusion));
+    public static int PassiveStrikes(int infusion) => 1 + Math.Max(0, Math.Min(MaxInfusions, infusion));
     public static bool CanExecute(float healthFraction, int infusion, bool immune, bool champion,
         bool allowChampion) => infusion >= MaxInfusions && !immune && (!champion || allowChampion) && healthFraction < 0.25f;
 }
