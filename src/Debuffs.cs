@@ -24,10 +24,8 @@ namespace AnimaEffigy
         static bool IsDotBuff(BuffDef def)
         {
             if (DotBuffs.TryGetValue(def, out bool cached)) return cached;
-            bool ret = ScanDotBuff(def);
             // Caches false results too, so each def is scanned only once.
-            DotBuffs[def] = ret;
-            return ret;
+            return DotBuffs[def] = ScanDotBuff(def);
         }
 
         static bool ScanDotBuff(BuffDef def)
@@ -40,9 +38,9 @@ namespace AnimaEffigy
 
         internal static List<DebuffCarry> Capture(CharacterBody source)
         {
-            List<DebuffCarry> ret = new List<DebuffCarry>();
+            List<DebuffCarry> captured = new List<DebuffCarry>();
             // A missing or destroyed source gives an empty list, never null.
-            if (!source) return ret;
+            if (!source) return captured;
 
             source.CacheBuffs(out _, out List<CharacterBody.TimedBuff> buffs);
             Dictionary<BuffIndex, int> seen = new Dictionary<BuffIndex, int>();
@@ -54,17 +52,17 @@ namespace AnimaEffigy
                 BuffDef def = BuffCatalog.GetBuffDef(b.buffIndex);
                 // A timer at or below zero has no time left to carry.
                 if (!def || !def.isDebuff || b.timer <= 0f || IsDotBuff(def)) continue;
-                seen.TryGetValue(b.buffIndex, out int c);
+                seen.TryGetValue(b.buffIndex, out int count);
                 // Stacking debuffs keep at most 8 instances and others keep 1. The same cap
                 // applies in Apply.
                 int cap = def.canStack ? 8 : 1;
-                if (c >= cap) continue;
+                if (count >= cap) continue;
                 // Stores the absolute wear-off time so any delay before Apply is taken off. A
                 // timer of 5 at fixedTime 100 gives 105; applied at 102, that leaves 3 seconds.
-                ret.Add(new DebuffCarry(b.buffIndex, Time.fixedTime + b.timer));
-                seen[b.buffIndex] = c + 1;
+                captured.Add(new DebuffCarry(b.buffIndex, Time.fixedTime + b.timer));
+                seen[b.buffIndex] = count + 1;
             }
-            return ret;
+            return captured;
         }
 
         internal static void Apply(CharacterBody target, List<DebuffCarry> carried)

@@ -677,8 +677,7 @@ public sealed class EffigyController : MonoBehaviour
             int stage = pending.Dequeue();
             // One set is reused and cleared per chain, so each target is hit at most once per
             // sacrifice.
-            HashSet<HealthComponent> visited = passiveVisited;
-            visited.Clear();
+            passiveVisited.Clear();
             List<DebuffCarry> carried = new List<DebuffCarry>();
             Vector3 from = IdlePosition;
             int strikes = Rules.PassiveStrikes(stage);
@@ -694,7 +693,7 @@ public sealed class EffigyController : MonoBehaviour
                 // ricochet range.
                 HurtBox target = FindTarget(from, hit == 0
                         ? Plugin.Options.SearchRange.Value
-                        : Plugin.Options.RicochetRange.Value, visited);
+                        : Plugin.Options.RicochetRange.Value, passiveVisited);
                 if (!target)
                 {
                     if (Plugin.Verbose)
@@ -705,7 +704,7 @@ public sealed class EffigyController : MonoBehaviour
                     break;
                 }
 
-                visited.Add(target.healthComponent);
+                passiveVisited.Add(target.healthComponent);
                 Vector3 to = target.transform.position;
                 float duration = Rules.HopDuration(Vector3.Distance(from, to),
                     Plugin.Options.Speed.Value);
@@ -776,22 +775,21 @@ public sealed class EffigyController : MonoBehaviour
     internal HurtBox FindTarget(Vector3 origin, float range,
         HashSet<HealthComponent> visited)
     {
-        BullseyeSearch search = targetSearch;
-        search.searchOrigin = origin;
-        search.searchDirection = Vector3.forward;
-        search.minDistanceFilter = 0f;
-        search.maxDistanceFilter = range;
+        targetSearch.searchOrigin = origin;
+        targetSearch.searchDirection = Vector3.forward;
+        targetSearch.minDistanceFilter = 0f;
+        targetSearch.maxDistanceFilter = range;
         // With a 180 degree filter every direction qualifies, so the search direction has no
         // effect. Results are sorted by distance, so the first unvisited living enemy is the
         // nearest.
-        search.maxAngleFilter = 180f;
-        search.teamMaskFilter = TeamMask.GetEnemyTeams(Body.teamComponent.teamIndex);
-        search.filterByDistinctEntity = true;
-        search.filterByLoS = true;
-        search.sortMode = BullseyeSearch.SortMode.Distance;
-        search.viewer = Body;
-        search.RefreshCandidates();
-        foreach (HurtBox result in search.GetResults())
+        targetSearch.maxAngleFilter = 180f;
+        targetSearch.teamMaskFilter = TeamMask.GetEnemyTeams(Body.teamComponent.teamIndex);
+        targetSearch.filterByDistinctEntity = true;
+        targetSearch.filterByLoS = true;
+        targetSearch.sortMode = BullseyeSearch.SortMode.Distance;
+        targetSearch.viewer = Body;
+        targetSearch.RefreshCandidates();
+        foreach (HurtBox result in targetSearch.GetResults())
         {
             if (result && result.healthComponent && result.healthComponent.body &&
                 result.healthComponent.alive &&

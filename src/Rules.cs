@@ -52,8 +52,7 @@ public static class Rules
         var clampedInfusion = Math.Max(0, Math.Min(MaxInfusions, infusion));
         // Scale is linear in the clamped infusion: base 1, full 2 and infusion 2 give about 1.67.
         // A full scale below the base stays at the base.
-        var increase = (target - baseScale) * clampedInfusion / MaxInfusions;
-        return baseScale + increase;
+        return baseScale + (target - baseScale) * clampedInfusion / MaxInfusions;
     }
     public static float RecoveryAmount(float maximumHealth, float fraction)
     {
