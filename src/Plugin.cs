@@ -67,22 +67,22 @@ public sealed class Plugin : BaseUnityPlugin, IContentPackProvider
         // The pack identifier is set through reflection so that the copied pack carries the plugin
         // id.
         AccessTools.Property(typeof(ContentPack), nameof(ContentPack.identifier)).SetValue(content, Id);
-        var a = Addressables.LoadAssetAsync<GameObject>("RoR2/Junk_DLC4/WightProjectile/WightProjectileGhost.prefab");
-        handles.Add(a);
-        yield return a;
-        var b = Addressables.LoadAssetAsync<GameObject>("RoR2/DLC4/Acolyte/HauntWightGhost.prefab");
-        handles.Add(b);
-        yield return b;
+        var spirit = Addressables.LoadAssetAsync<GameObject>("RoR2/Junk_DLC4/WightProjectile/WightProjectileGhost.prefab");
+        handles.Add(spirit);
+        yield return spirit;
+        var ghost = Addressables.LoadAssetAsync<GameObject>("RoR2/DLC4/Acolyte/HauntWightGhost.prefab");
+        handles.Add(ghost);
+        yield return ghost;
         // Throwing here aborts content loading. The other three handles are only checked together
         // after the last one finishes.
-        if (b.Status != AsyncOperationStatus.Succeeded) throw new InvalidOperationException("Anima Effigy: Haunt ghost visual failed to load.");
-        var c = Addressables.LoadAssetAsync<GameObject>("RoR2/Junk_DLC4/WightProjectile/WightHit.prefab");
-        handles.Add(c);
-        yield return c;
-        var d = Addressables.LoadAssetAsync<GameObject>("RoR2/DLC4/Acolyte/AcolyteBody.prefab");
-        handles.Add(d);
-        yield return d;
-        if (a.Status != AsyncOperationStatus.Succeeded || c.Status != AsyncOperationStatus.Succeeded || d.Status != AsyncOperationStatus.Succeeded)
+        if (ghost.Status != AsyncOperationStatus.Succeeded) throw new InvalidOperationException("Anima Effigy: Haunt ghost visual failed to load.");
+        var impact = Addressables.LoadAssetAsync<GameObject>("RoR2/Junk_DLC4/WightProjectile/WightHit.prefab");
+        handles.Add(impact);
+        yield return impact;
+        var acolyteBody = Addressables.LoadAssetAsync<GameObject>("RoR2/DLC4/Acolyte/AcolyteBody.prefab");
+        handles.Add(acolyteBody);
+        yield return acolyteBody;
+        if (spirit.Status != AsyncOperationStatus.Succeeded || impact.Status != AsyncOperationStatus.Succeeded || acolyteBody.Status != AsyncOperationStatus.Succeeded)
             throw new InvalidOperationException("Anima Effigy: required installed-game Addressables failed to load.");
         // These two are loaded by asset key rather than by path, and both must succeed or loading
         // stops.
@@ -102,7 +102,7 @@ public sealed class Plugin : BaseUnityPlugin, IContentPackProvider
         DontDestroyOnLoad(templates);
         TransformChargePrefab = CloneTransformationEffect(charge.Result, "AnimaEffigyTransformCharge");
         TransformBurstPrefab = CloneTransformationEffect(burst.Result, "AnimaEffigyTransformBurst");
-        VisualPrefab = Instantiate(a.Result, templates.transform);
+        VisualPrefab = Instantiate(spirit.Result, templates.transform);
         VisualPrefab.name = "AnimaEffigyVisual";
         // The template is kept inactive, so each instance starts inactive until its owner enables
         // it.
@@ -114,12 +114,12 @@ public sealed class Plugin : BaseUnityPlugin, IContentPackProvider
         // visual.
         foreach (var particles in VisualPrefab.GetComponentsInChildren<ParticleSystem>(true))
         {
-            var scale = particles.main;
-            scale.scalingMode = ParticleSystemScalingMode.Hierarchy;
+            var main = particles.main;
+            main.scalingMode = ParticleSystemScalingMode.Hierarchy;
         }
         foreach (var collider in VisualPrefab.GetComponentsInChildren<Collider>(true)) DestroyImmediate(collider);
         foreach (var r in VisualPrefab.GetComponentsInChildren<Rigidbody>(true)) DestroyImmediate(r);
-        OrbitGhostPrefab = Instantiate(b.Result, templates.transform);
+        OrbitGhostPrefab = Instantiate(ghost.Result, templates.transform);
         OrbitGhostPrefab.name = "AnimaEffigyOrbitHauntGhost";
         OrbitGhostPrefab.SetActive(false);
         foreach (var m in OrbitGhostPrefab.GetComponentsInChildren<MonoBehaviour>(true))
@@ -128,16 +128,16 @@ public sealed class Plugin : BaseUnityPlugin, IContentPackProvider
         foreach (var r in OrbitGhostPrefab.GetComponentsInChildren<Rigidbody>(true)) DestroyImmediate(r);
         foreach (var particles in OrbitGhostPrefab.GetComponentsInChildren<ParticleSystem>(true))
         {
-            var scale = particles.main;
-            scale.scalingMode = ParticleSystemScalingMode.Hierarchy;
+            var main = particles.main;
+            main.scalingMode = ParticleSystemScalingMode.Hierarchy;
         }
-        ImpactPrefab = Instantiate(c.Result, templates.transform);
+        ImpactPrefab = Instantiate(impact.Result, templates.transform);
         ImpactPrefab.name = "AnimaEffigyImpact";
         // The template is marked active so that effect instances spawn active, while the inactive
         // parent still keeps the template itself dormant.
         ImpactPrefab.SetActive(true);
 
-        var acolyte = d.Result.GetComponent<AcolyteFormController>();
+        var acolyte = acolyteBody.Result.GetComponent<AcolyteFormController>();
         if (!acolyte || !acolyte.transformSkillSlot || !acolyte.transformSkillSlot.skillFamily)
             throw new InvalidOperationException("Acolyte Litany/transformation skill family missing.");
         // The slot is unhidden so that it, and the variant appended to its family, can be chosen
@@ -230,8 +230,8 @@ public sealed class Plugin : BaseUnityPlugin, IContentPackProvider
         if (effect) effect.applyScale = false;
         foreach (var particles in copy.GetComponentsInChildren<ParticleSystem>(true))
         {
-            var scale = particles.main;
-            scale.scalingMode = ParticleSystemScalingMode.Hierarchy;
+            var main = particles.main;
+            main.scalingMode = ParticleSystemScalingMode.Hierarchy;
         }
         copy.SetActive(true);
         return copy;

@@ -107,7 +107,7 @@ namespace AnimaEffigy
             // The current penalty is saved so EndTransformation can restore it.
             if (characterMotor) { priorWalkPenalty = characterMotor.walkSpeedPenaltyCoefficient; characterMotor.walkSpeedPenaltyCoefficient = native.walkSpeedCoefficient; SmallHop(characterMotor, native.enterHopStrength); }
             StartAimMode(2, false);
-            // The playback rate is baseDuration / animFireTime, so the animation's fire point
+            // The duration is baseDuration / animFireTime, so the animation's fire point
             // lines up with the end of the transformation.
             PlayAnimation(native.animLayer, native.animState, native.animParam, native.baseDuration / native.animFireTime);
             Util.PlaySound(native.enterSoundString, gameObject);
